@@ -182,9 +182,9 @@ namespace dradaria.agent.framework.localAssetScanner
                 // is read or freed.
                 Int32 retval = WTSEnumerateSessions(server, 0, 1, ref SessionInfoPtr, ref sessionCount);
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                // Casting the pointer to a 32-bit int keeps only its low 32 bits, so the stride
-                // arithmetic below relies on the process being 32-bit.
-                Int32 current = (int)SessionInfoPtr;
+                // The pointer is held in a 64-bit value, so the stride arithmetic below keeps the
+                // whole address in a 32- or a 64-bit process.
+                Int64 current = (Int64)SessionInfoPtr;
                 uint bytes = 0;
                 // These two are declared outside the loop, so a session whose query returns no
                 // name reuses the previous session's value.

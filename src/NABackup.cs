@@ -11,7 +11,6 @@ using dradaria.agent.framework.exception;
 using dradaria.agent.framework.libraries;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.xmpp;
-using dradaria.win.WMI;
 
 using Microsoft.Win32;
 

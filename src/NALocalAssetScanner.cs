@@ -8,16 +8,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using dradaria.agent.framework.AssetDiscovery;
-using dradaria.agent.framework.Configuration;
-using dradaria.agent.framework.Delegatee.serviceDelegate.Commands.Get_Asset;
-using dradaria.agent.framework.DeliveryRunner.DeliveryInterface;
-using dradaria.agent.framework.GenericServiceDelegate.Data;
-using dradaria.agent.framework.GenericServiceDelegate.Data.AssetRevision;
-using dradaria.agent.framework.GenericServiceDelegate.Data.Miscellaneous;
-using dradaria.agent.framework.GenericServiceDelegate.Data.ServiceOperation;
 using dradaria.agent.framework.Monitoring.MemoryMonitoring;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.stats.performancecounters;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.util.NAPortProbe;
 using dradaria.agent.framework.WindowsUpdate;
@@ -303,9 +295,9 @@ namespace dradaria.agent.framework.localAssetScanner {
                     }
 					PinvokeGlobalMemStatEx statex = new PinvokeGlobalMemStatEx();
 					PinvokeGlobalMemStatEx.MEMORYSTATUSEX ullMem = statex.GetMemDetails();
-                    // The API total is scaled by 1024 and compared with the WMI sum. The larger of
+                    // The API total is compared with the WMI sum, both in bytes. The larger of
                     // the two is reported, so neither source can lower the value.
-                    UInt64 ullTotalPhysicalMemory = ullMem.ullTotalPhys * 1024;
+                    UInt64 ullTotalPhysicalMemory = ullMem.ullTotalPhys;
 
                     if (logger.IsDebugEnabled)
                     {

@@ -23,23 +23,25 @@ namespace dradaria.agent.framework.localAssetScanner
             Hashtable taskParameters = new Hashtable();
             taskParameters[Keys.ASSET_DISCO_PROPERTY] = new Hashtable(args.Length > 1 ? Utility.ReadSettings(args[1]) : new System.Collections.Generic.Dictionary<string, string>());
             DTORequest request = new DTORequest(taskParameters);
+            // The scanner registers the collector builders with the factory when it is first used.
+            NALocalAssetScanner scanner = NALocalAssetScanner.Instance;
             T_AssetData assetData;
             string error = null;
             switch (job)
             {
                 case "initial":
-                    assetData = NALocalAssetScanner.Instance.InitialCheck();
+                    assetData = scanner.InitialCheck();
                     break;
                 case "full":
-                    assetData = NALocalAssetScanner.Instance.DoFullScan(request, out error);
+                    assetData = scanner.DoFullScan(request, out error);
                     break;
                 case "simple":
                     bool sendResponse;
-                    assetData = NALocalAssetScanner.Instance.DoSimpleScan(request, out sendResponse, args.Length > 1 && args[1] == "startup");
+                    assetData = scanner.DoSimpleScan(request, out sendResponse, args.Length > 1 && args[1] == "startup");
                     Console.WriteLine("sendResponse: " + sendResponse);
                     break;
                 case "backup":
-                    NALocalAssetScanner.Instance.DoFullScan(request, out error);
+                    scanner.DoFullScan(request, out error);
                     assetData = Collect(AssetDiscoFactory.AssetCollectorType.Backup, ref error);
                     break;
                 case "wsus":
@@ -69,7 +71,6 @@ namespace dradaria.agent.framework.localAssetScanner
         /// </summary>
         private static T_AssetData Collect(AssetDiscoFactory.AssetCollectorType type, ref string error)
         {
-            NALocalAssetScanner scanner = NALocalAssetScanner.Instance;
             foreach (IAssetCollector collector in AssetDiscoFactory.Instance.GetAssetCollectors(new AssetDiscoFactory.AssetCollectorType[] { type }))
             {
                 T_CimHolder holder = collector.GetAssetDiscoData();

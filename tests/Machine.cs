@@ -25,9 +25,9 @@ namespace LocalAssetScanner.Tests
             Environment.SetEnvironmentVariable("ASIGRA_DSCLIENT_DATA", Path.Combine(Sample, "dsclient.xml"));
             Environment.SetEnvironmentVariable("WUAUCLT_LOG", Path.Combine(Temp, "wuauclt.log"));
             string path = Environment.GetEnvironmentVariable("PATH");
-            if (!path.Contains(Path.Combine(Sample, "../bin")))
+            if (!path.Contains(Path.Combine(Sample, "../wuauclt")))
             {
-                Environment.SetEnvironmentVariable("PATH", Path.Combine(Sample, "../bin") + ":" + path);
+                Environment.SetEnvironmentVariable("PATH", Path.Combine(Sample, "../wuauclt") + ":" + path);
             }
             Directory.CreateDirectory(Temp);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
@@ -21,7 +22,7 @@ namespace dradaria.agent.framework.localAssetScanner
             // The task parameters of a file's key=value lines, as the agent hands them on: the
             // discovery settings sit under Keys.ASSET_DISCO_PROPERTY.
             Hashtable taskParameters = new Hashtable();
-            taskParameters[Keys.ASSET_DISCO_PROPERTY] = new Hashtable(args.Length > 1 ? Utility.ReadSettings(args[1]) : new System.Collections.Generic.Dictionary<string, string>());
+            taskParameters[Keys.ASSET_DISCO_PROPERTY] = new Hashtable(args.Length > 1 ? Utility.ReadSettings(args[1]) : new Dictionary<string, string>());
             DTORequest request = new DTORequest(taskParameters);
             // The scanner registers the collector builders with the factory when it is first used.
             NALocalAssetScanner scanner = NALocalAssetScanner.Instance;

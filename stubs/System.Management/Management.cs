@@ -270,7 +270,7 @@ namespace System.Management
             string[] conditions = select.Groups[3].Success ? Regex.Split(select.Groups[3].Value, @"\s+and\s+", RegexOptions.IgnoreCase) : new string[0];
             List<ManagementObject> found = new List<ManagementObject>();
             int index = 0;
-            foreach (XmlElement instance in Repository.Load().DocumentElement.ChildNodes.OfType())
+            foreach (XmlElement instance in Repository.Load().DocumentElement.ChildNodes.Elements())
             {
                 if (!instance.Name.Equals(className, StringComparison.OrdinalIgnoreCase) || !Matches(instance, conditions))
                 {
@@ -281,7 +281,7 @@ namespace System.Management
                 {
                     if (name == "*")
                     {
-                        foreach (XmlElement element in instance.ChildNodes.OfType())
+                        foreach (XmlElement element in instance.ChildNodes.Elements())
                         {
                             properties.Add(Repository.ToProperty(element.Name, element));
                         }
@@ -340,7 +340,7 @@ namespace System.Management
             return document;
         }
 
-        internal static IEnumerable<XmlElement> OfType(this XmlNodeList nodes)
+        internal static IEnumerable<XmlElement> Elements(this XmlNodeList nodes)
         {
             foreach (XmlNode node in nodes)
             {
@@ -353,7 +353,7 @@ namespace System.Management
 
         internal static XmlElement Find(XmlElement instance, string name)
         {
-            foreach (XmlElement element in instance.ChildNodes.OfType())
+            foreach (XmlElement element in instance.ChildNodes.Elements())
             {
                 if (element.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
@@ -375,7 +375,7 @@ namespace System.Management
             {
                 return new PropertyData(element.Name, Convert.ChangeType(element.InnerText, clrType), type, false);
             }
-            List<XmlElement> items = new List<XmlElement>(element.ChildNodes.OfType());
+            List<XmlElement> items = new List<XmlElement>(element.ChildNodes.Elements());
             Array values = Array.CreateInstance(clrType, items.Count);
             for (int i = 0; i < items.Count; i++)
             {

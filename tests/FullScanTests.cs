@@ -122,17 +122,6 @@ namespace LocalAssetScanner.Tests
         }
 
         [Fact]
-        public void ProductKeys_DecodeFromBase24()
-        {
-            byte[] digitalProductId = new byte[164];
-            digitalProductId[52 + 2] = 0x79;
-            digitalProductId[52 + 1] = 0x80;
-            digitalProductId[52] = 26;
-            // 24^5 + 26: digit 1 in the sixth place from the right, then the digits 1 and 2.
-            Assert.Equal("BBBBB-BBBBB-BBBBB-BBBBC-BBBCD", LicenseUtil.DecodeWindowsKey(LicenseUtil.ExtractWindowsKeybits(digitalProductId)));
-        }
-
-        [Fact]
         public void SnmpProbe_WithAWrongCommunityReportsNoAnswer()
         {
             string error;

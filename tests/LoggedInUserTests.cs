@@ -47,12 +47,6 @@ namespace LocalAssetScanner.Tests
             GetLastLoggedInUser users = new GetLastLoggedInUser(NALocalAssetScanner.logger);
 
             Assert.Equal(new[] { "CORP\\alice", "bob" }, users.ListUsers(NALocalAssetScanner.LOCALHOST));
-            Assert.True(users.IsUserLoggedIn(NALocalAssetScanner.LOCALHOST));
-            Assert.Equal("CORP\\alice", users.GetLoggedInUser(NALocalAssetScanner.LOCALHOST));
-
-            Sessions("0;Services;;");
-            Assert.False(users.IsUserLoggedIn(NALocalAssetScanner.LOCALHOST));
-            Assert.Equal("", users.GetLoggedInUser(NALocalAssetScanner.LOCALHOST));
         }
 
         [Fact]

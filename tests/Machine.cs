@@ -16,8 +16,13 @@ namespace LocalAssetScanner.Tests
         public static readonly string Sample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/sample"));
         public static readonly string Temp = Path.Combine(Path.GetTempPath(), "localassetscanner-tests");
 
+        /// <summary>
+        /// Also moves Mono's machine registry to the temporary folder; Mono reads
+        /// MONO_REGISTRY_PATH at the first registry use, which comes after this.
+        /// </summary>
         public static void UseSample()
         {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Temp, "registry"));
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Sample, "wmi-repository.xml"));
             Environment.SetEnvironmentVariable("WTS_SESSIONS", Path.Combine(Sample, "sessions.txt"));
             Environment.SetEnvironmentVariable("WSUS_CATALOG", Path.Combine(Sample, "wsus-catalog.xml"));
@@ -74,7 +79,7 @@ namespace LocalAssetScanner.Tests
         }
 
         /// <summary>
-        /// The registry of the sample machine, written to Mono's registry; Dispose deletes it.
+        /// The registry of the sample machine, written to the tests' Mono registry; Dispose deletes it.
         /// </summary>
         public sealed class Registry : IDisposable
         {

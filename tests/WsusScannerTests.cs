@@ -75,7 +75,7 @@ namespace LocalAssetScanner.Tests
             T_CimData[] tables = Collect();
 
             Assert.Equal(new[] { "wsus_server", "wsus_server_product", "wsus_server_classification", "wsus_server_language" }, Array.ConvertAll(tables, t => t.tableName));
-            Assert.All(tables, t => Assert.Empty(t.cimRecords));
+            Assert.All(tables, t => Assert.All(Assert.Single(t.cimRecords), Assert.Null));
         }
 
         [Fact]

@@ -30,17 +30,13 @@ namespace dradaria.agent.framework.AssetDiscovery
 
         /// <summary>
         /// Adds one table. Each record's values are laid out in the order of fields; a field the
-        /// record lacks is null, and a record with no values at all adds no row.
+        /// record lacks is null, so a record with no values adds a row of nulls.
         /// </summary>
         public static void AddCimDataTable(List<T_CimData> tables, string tableName, string[] fields, string[] keys, Dictionary<string, string>[] records)
         {
             List<string[]> rows = new List<string[]>();
             foreach (Dictionary<string, string> record in records)
             {
-                if (record.Count == 0)
-                {
-                    continue;
-                }
                 string[] row = new string[fields.Length];
                 for (int i = 0; i < fields.Length; i++)
                 {

@@ -52,7 +52,7 @@ namespace dradaria.agent.framework.util
                 foreach (string line in File.ReadAllLines(path))
                 {
                     int separator = line.IndexOf('=');
-                    if (separator > 0 && !line.StartsWith("#"))
+                    if (separator > 0)
                     {
                         settings[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Trim();
                     }

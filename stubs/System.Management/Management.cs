@@ -16,14 +16,11 @@ namespace System.Management
 {
     public enum CimType
     {
-        SInt32 = 3,
         String = 8,
         Boolean = 11,
-        UInt8 = 17,
         UInt16 = 18,
         UInt32 = 19,
-        UInt64 = 21,
-        DateTime = 101
+        UInt64 = 21
     }
 
     public class ManagementException : Exception
@@ -84,7 +81,7 @@ namespace System.Management
     public class SelectQuery : ObjectQuery
     {
         public SelectQuery(string className, string condition, string[] selectedProperties)
-            : base("select " + (selectedProperties == null || selectedProperties.Length == 0 ? "*" : string.Join(",", selectedProperties))
+            : base("select " + string.Join(",", selectedProperties)
                 + " from " + className + (string.IsNullOrEmpty(condition) ? "" : " where " + condition))
         {
         }
@@ -279,17 +276,7 @@ namespace System.Management
                 PropertyDataCollection properties = new PropertyDataCollection();
                 foreach (string name in selected)
                 {
-                    if (name == "*")
-                    {
-                        foreach (XmlElement element in instance.ChildNodes.Elements())
-                        {
-                            properties.Add(Repository.ToProperty(element.Name, element));
-                        }
-                    }
-                    else
-                    {
-                        properties.Add(Repository.ToProperty(name, Repository.Find(instance, name)));
-                    }
+                    properties.Add(Repository.ToProperty(name, Repository.Find(instance, name)));
                 }
                 found.Add(new ManagementObject(new ManagementPath(scope.Path + ":" + className + "[" + index++ + "]"), properties));
             }
@@ -388,9 +375,7 @@ namespace System.Management
         {
             switch (type)
             {
-                case CimType.SInt32: return typeof(int);
                 case CimType.Boolean: return typeof(bool);
-                case CimType.UInt8: return typeof(byte);
                 case CimType.UInt16: return typeof(ushort);
                 case CimType.UInt32: return typeof(uint);
                 case CimType.UInt64: return typeof(ulong);

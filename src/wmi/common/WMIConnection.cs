@@ -104,7 +104,8 @@ namespace dradaria.agent.framework.wmi.common
     public class RegistryCommand
     {
         /// <summary>
-        /// Set on a 64-bit OS, where the provider is asked for the 64-bit registry view.
+        /// Set on a 64-bit OS. Only recorded: Mono's registry has one view, so the reads are the
+        /// same either way.
         /// </summary>
         public bool is64Bit;
         private readonly ManagementClass _StdRegProv;
@@ -177,6 +178,8 @@ namespace dradaria.agent.framework.wmi.common
 
     public static class WMIHelper
     {
+        private static readonly AgentLog logger = AgentLog.GetLogger(AgentLog.LoggerType.LOCALASSETSCANNER);
+
         public enum OSArchitecture
         {
             UNKNOWN,
@@ -204,8 +207,12 @@ namespace dradaria.agent.framework.wmi.common
                     return architecture != null && architecture.ToString().StartsWith("64") ? OSArchitecture.SIXTY_FOUR_BIT : OSArchitecture.THIRTY_TWO_BIT;
                 }
             }
-            catch (ManagementException)
+            catch (ManagementException e)
             {
+                if (logger.IsErrorEnabled)
+                {
+                    logger.ErrorFormat("GetOSArchitecture: ManagementException {0}", e.ToString());
+                }
             }
             return OSArchitecture.UNKNOWN;
         }

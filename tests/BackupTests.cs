@@ -41,18 +41,30 @@ namespace LocalAssetScanner.Tests
         }
 
         [Fact]
-        public void BackupCollector_ReportsAsigraSetsAndTheBackupExecConnectionFailure()
+        public void BackupCollector_ReportsAsigraSetsAndBackupExecJobs()
         {
             T_CimHolder holder = FullScanThenBackup("XABACKUP", "true", "XAPORT", "4404", "XAUSERNAME", Base64("backupadmin"), "XAPASSWORD", Base64("S3cret!"),
-                "BACKUPEXEC", "true", "BEINSTANCE", "MSSQLSERVER", "BEACCOUNT", Base64("beuser"), "BEPASSWORD", Base64("bepass"), "BEDATABASE", "BEDB");
+                "BACKUPEXEC", "true", "BEINSTANCE", "BKUPEXEC", "BEACCOUNT", Base64("beuser"), "BEPASSWORD", Base64("bepass"), "BEDATABASE", "BEDB");
 
-            Assert.Equal(new[] { "101|Daily file server|FILESRV01|File System|2025-12-13 00:00:00", "102|SQL nightly|SQLSRV01|MSSQLServer|2025-12-13 02:00:00" },
-                Machine.Rows(holder.CimDataArray, "BackupJob").ConvertAll(j => j["JobGuid"] + "|" + j["JobName"] + "|" + j["DeviceName"] + "|" + j["SetDesc"] + "|" + j["JobSchedule"]));
-            Dictionary<string, string> config = Assert.Single(Machine.Rows(holder.CimDataArray, "BackupDiscoConfig"));
-            Assert.Equal("XABackup|127.0.0.1|4404|" + Base64("backupadmin") + "|" + Base64("S3cret!"),
-                config["DiscoveryType"] + "|" + config["TargetURI"] + "|" + config["Port"] + "|" + config["Account"] + "|" + config["Password"]);
-            Assert.StartsWith("|||||BackupExec:|||||", holder.ErrorMessage);
+            Assert.Equal(new[] { "XABackup|101|Daily file server|FILESRV01|File System|2025-12-13 00:00:00", "XABackup|102|SQL nightly|SQLSRV01|MSSQLServer|2025-12-13 02:00:00",
+                    "BackupExec|201|Nightly full backup|FILESRV01|Backup|2025-12-12 22:00:03", "BackupExec|202|Exchange incremental|MAILSRV01|Backup|2025-12-12 12:00:00",
+                    "BackupExec|203|Verify tapes|FILESRV01|Verify|2025-12-07 03:30:00" },
+                Machine.Rows(holder.CimDataArray, "BackupJob").ConvertAll(j => j["DiscoveryType"] + "|" + j["JobGuid"] + "|" + j["JobName"] + "|" + j["DeviceName"] + "|" + j["SetDesc"] + "|" + j["JobSchedule"]));
+            Assert.Equal(new[] { "XABackup|127.0.0.1|4404|||" + Base64("backupadmin") + "|" + Base64("S3cret!"), "BackupExec|localhost||BKUPEXEC|BEDB|" + Base64("beuser") + "|" + Base64("bepass") },
+                Machine.Rows(holder.CimDataArray, "BackupDiscoConfig").ConvertAll(c => c["DiscoveryType"] + "|" + c["TargetURI"] + "|" + c["Port"] + "|" + c["Instance"] + "|" + c["DBName"] + "|" + c["Account"] + "|" + c["Password"]));
+            Assert.Empty(holder.ErrorMessage);
             Assert.EndsWith("AsigraDSClientApi.dll", DiscoveryConfig.Instance.AsigraDLL);
+        }
+
+        [Fact]
+        public void BackupCollector_WithAWrongBackupExecPasswordReportsTheLoginFailure()
+        {
+            T_CimHolder holder = FullScanThenBackup("BACKUPEXEC", "true", "BEINSTANCE", "BKUPEXEC", "BEACCOUNT", Base64("beuser"), "BEPASSWORD", Base64("wrong"), "BEDATABASE", "BEDB");
+
+            Assert.StartsWith("|||||BackupExec:|||||Login failed for user 'beuser'.", holder.ErrorMessage);
+            // With no rows the failed configuration change (integrated security) is delivered too.
+            Assert.Contains("Kerberos", holder.ErrorMessage);
+            Assert.Empty(holder.CimDataArray);
         }
 
         [Fact]

@@ -38,15 +38,16 @@ namespace LocalAssetScanner.Tests
         }
 
         /// <summary>
-        /// The rows of the named table, each as field name to value; null when the table is missing.
+        /// The rows of the tables of that name, each as field name to value; null when there is none.
         /// </summary>
         public static List<Dictionary<string, string>> Rows(T_CimData[] tables, string tableName)
         {
+            List<Dictionary<string, string>> rows = null;
             foreach (T_CimData table in tables)
             {
                 if (table.tableName == tableName)
                 {
-                    List<Dictionary<string, string>> rows = new List<Dictionary<string, string>>();
+                    rows = rows ?? new List<Dictionary<string, string>>();
                     foreach (string[] record in table.cimRecords)
                     {
                         Dictionary<string, string> row = new Dictionary<string, string>();
@@ -56,10 +57,9 @@ namespace LocalAssetScanner.Tests
                         }
                         rows.Add(row);
                     }
-                    return rows;
                 }
             }
-            return null;
+            return rows;
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using System.Threading;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.localAssetScanner;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.util;
 using Xunit;
 
 namespace LocalAssetScanner.Tests

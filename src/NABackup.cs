@@ -180,8 +180,10 @@ namespace dradaria.agent.framework.localAssetScanner
 										asigraDLL = string.Empty;
 										try
 										{
-											RegistryKey backupRegKey = Registry.LocalMachine.OpenSubKey(RegistryConstants.ASIGRA_DLL_REGISTRY_KEY);
-											asigraDLL = backupRegKey.GetValue("AsigraDLL").ToString();
+											using (RegistryKey backupRegKey = Registry.LocalMachine.OpenSubKey(RegistryConstants.ASIGRA_DLL_REGISTRY_KEY))
+											{
+												asigraDLL = backupRegKey.GetValue("AsigraDLL").ToString();
+											}
 										}
 										catch (Exception ioex)
 										{
@@ -276,7 +278,7 @@ namespace dradaria.agent.framework.localAssetScanner
 									}
 									catch (Exception ex)
 									{
-										if (ex.InnerException.Message.Contains ("Logon failure"))
+										if (ex.InnerException != null && ex.InnerException.Message.Contains ("Logon failure"))
 										{
 											error = "Logon failure: unknown user name or bad password.";
 											if (logger.IsErrorEnabled)
@@ -304,7 +306,7 @@ namespace dradaria.agent.framework.localAssetScanner
 										}
 										catch (Exception ex2)
 										{
-											if (ex2.InnerException.Message.Contains ("Logon failure"))
+											if (ex2.InnerException != null && ex2.InnerException.Message.Contains ("Logon failure"))
 											{
 												error = "Logon failure: unknown user name or bad password.";
 											}
@@ -492,7 +494,7 @@ namespace dradaria.agent.framework.localAssetScanner
 									CimHelper.AddDataValue (newjob, "JobName", dict ["JobName"]);
 									CimHelper.AddDataValue (newjob, "DeviceName", dict ["DeviceName"]);
 									CimHelper.AddDataValue (newjob, "SetDesc", dict ["SetDesc"]);
-									CimHelper.AddDataValue (newjob, "JobSchedule", dict ["JobSchedule"]);
+									CimHelper.AddDataValue (newjob, "JobSchedule", CimHelper.FindDataValue (dict, "JobSchedule"));
 									newList.Add (newjob);
 								}
 								catch (Exception ex)

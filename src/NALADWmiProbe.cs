@@ -566,7 +566,9 @@ namespace dradaria.agent.framework.localAssetScanner {
                         }
                     }
                     wqlResults.Add(nameValue);
+                    results.Dispose();
                 }
+                queryResults.Dispose();
                 m_lastQuerySucceeded = true;
 
             } catch(ManagementException e) {

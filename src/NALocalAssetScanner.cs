@@ -1479,7 +1479,7 @@ namespace dradaria.agent.framework.localAssetScanner {
                     strRet += ip + ',';
                 }
             }
-            return strRet.Substring(0, strRet.Length - 1);
+            return strRet.Length > 0 ? strRet.Substring(0, strRet.Length - 1) : strRet;
         }
 
         private string ResolveIPs(string ipString) {
@@ -1992,6 +1992,7 @@ namespace dradaria.agent.framework.localAssetScanner {
                         break;
 					}
 				}
+				tr.Close();
 			} catch (Exception) {
 				if (logger.IsWarnEnabled) {
 					logger.WarnFormat("PrepareData: Could not determine Windows license type");

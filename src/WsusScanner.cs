@@ -265,6 +265,7 @@ namespace dradaria.agent.framework.localAssetScanner
                     //Get the website listening location
                     bindings = pvc[0].ToString().Split(':');
                 }
+                entry.Dispose();
 
                 m_URL = bindings[0];
                 // An empty ip in an IIS binding means the site listens on all addresses, so
@@ -297,10 +298,10 @@ namespace dradaria.agent.framework.localAssetScanner
             {
                 IUpdateServer updateServer = null;
 
-                Int16 portNo = -1;
-                // The port must fit an Int16. A registry port above 32767, e.g. 40000, fails
-                // TryParse, so no connection is tried and the check returns false.
-                if (Int16.TryParse(m_PortNumber, out portNo))
+                Int32 portNo = -1;
+                // A port that doesn't parse as a number means no connection is tried and the
+                // check returns false.
+                if (Int32.TryParse(m_PortNumber, out portNo))
                 {
                     updateServer = AdminProxy.GetUpdateServer(m_URL.Replace("http://", ""), false, portNo);
                     // A server version with a major number above zero is taken as proof that the
@@ -379,11 +380,11 @@ namespace dradaria.agent.framework.localAssetScanner
             IUpdateServer wsusServer = null;
             try
             {
-                short PortNo = -1;
+                int PortNo = -1;
 
-                // Uses the same Int16 port rule as CheckConnectivity. If the parse fails, no
+                // Uses the same port rule as CheckConnectivity. If the parse fails, no
                 // products, classifications or languages are collected.
-                if (Int16.TryParse(m_PortNumber, out PortNo))
+                if (Int32.TryParse(m_PortNumber, out PortNo))
                 {
                     wsusServer = AdminProxy.GetUpdateServer(m_URL.Replace("http://", ""), false, PortNo);
                     // Products are collected first, then classifications, then languages. An

@@ -54,6 +54,11 @@ namespace LocalAssetScanner.Tests
                 Machine.Rows(holder.CimDataArray, "BackupDiscoConfig").ConvertAll(c => c["DiscoveryType"] + "|" + c["TargetURI"] + "|" + c["Port"] + "|" + c["Instance"] + "|" + c["DBName"] + "|" + c["Account"] + "|" + c["Password"]));
             Assert.Empty(holder.ErrorMessage);
             Assert.EndsWith("AsigraDSClientApi.dll", DiscoveryConfig.Instance.AsigraDLL);
+
+            // A set that never ran is still reported, without a last backup time.
+            Machine.UseEdited("ASIGRA_DSCLIENT_DATA", "dsclient.xml", " lastBackup=\"1765591200\"", "");
+            holder = FullScanThenBackup("XABACKUP", "true", "XAPORT", "4404", "XAUSERNAME", Base64("backupadmin"), "XAPASSWORD", Base64("S3cret!"));
+            Assert.Equal(new[] { "101|2025-12-13 00:00:00", "102|" }, Machine.Rows(holder.CimDataArray, "BackupJob").ConvertAll(j => j["JobGuid"] + "|" + j["JobSchedule"]));
         }
 
         [Fact]

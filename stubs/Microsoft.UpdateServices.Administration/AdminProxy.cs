@@ -58,7 +58,7 @@ namespace Microsoft.UpdateServices.Administration
 
     public static class AdminProxy
     {
-        public static IUpdateServer GetUpdateServer(string serverName, bool useSecureConnection, short portNumber)
+        public static IUpdateServer GetUpdateServer(string serverName, bool useSecureConnection, int portNumber)
         {
             string file = Environment.GetEnvironmentVariable("WSUS_CATALOG");
             if (!string.IsNullOrEmpty(file) && File.Exists(file))

@@ -10,7 +10,7 @@ using System.Xml;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly string path;
 
@@ -39,6 +39,10 @@ namespace System.DirectoryServices
                 }
                 throw new COMException("The system cannot find the path specified: " + path);
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 

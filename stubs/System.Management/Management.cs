@@ -128,7 +128,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         internal ManagementObject(ManagementPath path, PropertyDataCollection properties)
         {
@@ -138,6 +138,10 @@ namespace System.Management
 
         public ManagementPath Path { get; private set; }
         public PropertyDataCollection Properties { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementClass : ManagementObject
@@ -214,7 +218,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -231,6 +235,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -201,10 +201,13 @@ namespace dradaria.agent.framework.wmi.common
                 connection.Password = password;
                 WQLCommand command = new WQLCommand(connection);
                 command.WQLQuery = "select OSArchitecture from Win32_OperatingSystem";
-                foreach (ManagementObject os in command.ExecuteWQL())
+                using (ManagementObjectCollection results = command.ExecuteWQL())
                 {
-                    object architecture = os.Properties["OSArchitecture"].Value;
-                    return architecture != null && architecture.ToString().StartsWith("64") ? OSArchitecture.SIXTY_FOUR_BIT : OSArchitecture.THIRTY_TWO_BIT;
+                    foreach (ManagementObject os in results)
+                    {
+                        object architecture = os.Properties["OSArchitecture"].Value;
+                        return architecture != null && architecture.ToString().StartsWith("64") ? OSArchitecture.SIXTY_FOUR_BIT : OSArchitecture.THIRTY_TWO_BIT;
+                    }
                 }
             }
             catch (ManagementException e)

@@ -94,7 +94,7 @@ namespace dradaria.agent.framework.localAssetScanner
 							}
 							else
 							{
-								targetURI = "127.0.0.1";
+								targetURI = NALocalAssetScanner.LOCALHOST;
 							}
 
 							if (config.Contains(Keys.ASIGRA_DISCO_PORT)) 
@@ -185,7 +185,7 @@ namespace dradaria.agent.framework.localAssetScanner
 												asigraDLL = backupRegKey.GetValue("AsigraDLL").ToString();
 											}
 										}
-										catch (Exception ioex)
+										catch (Exception)
 										{
 											asigraDLL = string.Empty;
 										}
@@ -351,21 +351,21 @@ namespace dradaria.agent.framework.localAssetScanner
 
                                                 backupSet = backupSets [i];
 
-                                                string info = ((object)ReflectionHelper.InvokeMember(backupSet, "getID")).ToString();
+                                                string info = ReflectionHelper.InvokeMember(backupSet, "getID").ToString();
                                                 if (logger.IsDebugEnabled)
                                                 {
                                                     logger.DebugFormat ("PopulateBackupInfo: Backup Set ID: {0}", info);
                                                 }
                                                 backupSetInfo.Add ("JobGuid", info);
 
-                                                info = ((object)ReflectionHelper.InvokeMember(backupSet, "getName")).ToString();
+                                                info = ReflectionHelper.InvokeMember(backupSet, "getName").ToString();
                                                 if (logger.IsDebugEnabled)
                                                 {
                                                     logger.DebugFormat ("PopulateBackupInfo: Backup Job Name: {0}", info);
                                                 }
                                                 backupSetInfo.Add ("JobName", info);
 
-                                                info = ((object)ReflectionHelper.InvokeMember(backupSet, "getComputerName")).ToString();
+                                                info = ReflectionHelper.InvokeMember(backupSet, "getComputerName").ToString();
                                                 if (logger.IsDebugEnabled)
                                                 {
                                                     logger.DebugFormat ("PopulateBackupInfo: Backed Up Device: {0}", info);
@@ -388,7 +388,7 @@ namespace dradaria.agent.framework.localAssetScanner
                                                     Object activity = ReflectionHelper.InvokeMember (backupSet, "getLastActivityOfType", BindingFlags.InvokeMethod, new Object[] { actType });
 
                                                     int startTimeUnix = 0;
-                                                    startTimeUnix = Int32.Parse (((object)ReflectionHelper.InvokeMember(activity, "start_time", BindingFlags.GetField)).ToString ());
+                                                    startTimeUnix = Int32.Parse (ReflectionHelper.InvokeMember(activity, "start_time", BindingFlags.GetField).ToString ());
 
                                                     if (logger.IsDebugEnabled)
                                                     {

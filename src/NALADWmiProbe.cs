@@ -208,7 +208,7 @@ namespace dradaria.agent.framework.localAssetScanner {
             bool bOk = true;
             query = null;
             nameSpace = null;
-            string querytobeExecued = null;
+            string className = null;
             // Left null unless a case sets it. A null condition yields a query with no WHERE
             // clause, which returns every instance.
             string condition = null;
@@ -217,63 +217,63 @@ namespace dradaria.agent.framework.localAssetScanner {
             switch(queryEnum) {
                 case WMI_QUERIES.WQL_Win32_NetworkAdapter:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_NetworkAdapter";
+                    className = "Win32_NetworkAdapter";
                     propertyName = new String[] { "Description", "MACAddress", "DeviceID" };
 
                     break;
                 case WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_NetworkAdapterConfiguration";
+                    className = "Win32_NetworkAdapterConfiguration";
                     propertyName = new String[] { "Description", "MACAddress", "IPAddress", "DefaultIPGateway", "DNSServerSearchOrder", "DHCPServer" };
                     break;
                 case WMI_QUERIES.WQL_Win32_ComputerSystem:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_ComputerSystem";
+                    className = "Win32_ComputerSystem";
                     propertyName = new String[] { "Name", "Domain", "Manufacturer", "Model", "SystemType", "TotalPhysicalMemory" };
                     break;
                 case WMI_QUERIES.WQL_Win32_ComputerSystemProduct:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_ComputerSystemProduct";
+                    className = "Win32_ComputerSystemProduct";
                     propertyName = new String[] { "IdentifyingNumber", "UUID" };
                     break;
                 case WMI_QUERIES.WQL_Win32_DiskDrive:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_DiskDrive";
+                    className = "Win32_DiskDrive";
                     propertyName = new String[] { "DeviceID", "Capabilities", "Size", "MediaType", "Model" };
                     break;
                 case WMI_QUERIES.WQL_Win32_CDROMDrive:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_CDROMDrive";
+                    className = "Win32_CDROMDrive";
                     propertyName = new String[] { "DeviceID", "Capabilities", "Size", "MediaType" };
                     break;
                 case WMI_QUERIES.WQL_Win32_PhysicalMedia:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PhysicalMedia";
+                    className = "Win32_PhysicalMedia";
                     propertyName = new String[] { "Tag", "SerialNumber" };
                     break;
                 case WMI_QUERIES.WQL_Win32_LogicalDisk:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_LogicalDisk";
+                    className = "Win32_LogicalDisk";
                     propertyName = new String[] { "DeviceID", "ProviderName", "DriveType", "Size" };
                     break;
                 case WMI_QUERIES.WQL_Win32_VideoController:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_VideoController";
+                    className = "Win32_VideoController";
                     propertyName = new String[] { "DeviceID", "Name", "Description", "AdapterRAM" };
                     break;
                 case WMI_QUERIES.WQL_Win32_Processor:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Processor";
+                    className = "Win32_Processor";
                     propertyName = new String[] { "DeviceID", "Name", "Description", "ProcessorType", "ProcessorId", "MaxClockSpeed", "Architecture", "SocketDesignation" };
                     break;
                 case WMI_QUERIES.WQL_Win32_OperatingSystem_Version:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_OperatingSystem";
+                    className = "Win32_OperatingSystem";
                     propertyName = new String[] { "Version" };
                     break;
                 case WMI_QUERIES.WQL_Win32_OperatingSystem_FULL:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_OperatingSystem";
+                    className = "Win32_OperatingSystem";
                     // The FULL variant adds OSArchitecture, OperatingSystemSKU and SuiteMask. It
                     // is picked only when the reported version has major number 6 or higher; the
                     // reduced list below is used otherwise.
@@ -283,101 +283,101 @@ namespace dradaria.agent.framework.localAssetScanner {
                     break;
                 case WMI_QUERIES.WQL_Win32_OperatingSystem:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_OperatingSystem";
+                    className = "Win32_OperatingSystem";
                     propertyName = new String[] { "OSType", "Caption", "Version", "SerialNumber", "ServicePackMajorVersion", "ServicePackMinorVersion", 
                         "CSDVersion", "LastBootUpTime",  "InstallDate", "LocalDateTime", 
                         "OSProductSuite", "OtherTypeDescription", "Manufacturer"};
                     break;
                 case WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PerfRawData_PerfOS_System";
+                    className = "Win32_PerfRawData_PerfOS_System";
                     propertyName = new String[] { "Timestamp_Object", "Frequency_Object", "SystemUpTime" };
                     break;
                 case WMI_QUERIES.WQL_Win32_Service:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Service";
+                    className = "Win32_Service";
                     propertyName = new String[] { "Name", "PathName", "StartMode", "Caption", "StartName" };
                     break;
                 case WMI_QUERIES.WQL_Win32_NetWorkConnection:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_NetWorkConnection";
+                    className = "Win32_NetWorkConnection";
                     propertyName = new String[] { "LocalName", "RemotePath" };
                     break;
                 case WMI_QUERIES.WQL_Win32_PageFile:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PageFile";
+                    className = "Win32_PageFile";
                     propertyName = new String[] { "Name", "FileSize" };
                     break;
                 case WMI_QUERIES.WQL_Win32_Share:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Share";
+                    className = "Win32_Share";
                     propertyName = new String[] { "Name", "Path" };
                     break;
                 case WMI_QUERIES.WQL_Win32_Battery:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Battery";
+                    className = "Win32_Battery";
                     propertyName = new String[] { "DeviceID", "Name", "Description", "Chemistry", "DesignVoltage", "DesignCapacity" };
                     break;
                 case WMI_QUERIES.WQL_Win32_PortableBattery:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PortableBattery";
+                    className = "Win32_PortableBattery";
                     propertyName = new String[] { "DeviceID", "Name", "Description", "Chemistry", "DesignVoltage", "DesignCapacity", "Location", "Manufacturer", "ManufactureDate" };
                     break;
                 case WMI_QUERIES.WQL_Win32_SystemEnclosure:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_SystemEnclosure";
+                    className = "Win32_SystemEnclosure";
                     propertyName = new String[] { "ChassisTypes" };
                     break;
                 case WMI_QUERIES.WQL_Win32_PhysicalMemory:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PhysicalMemory";
+                    className = "Win32_PhysicalMemory";
                     propertyName = new String[] { "Capacity", "DeviceLocator", "PartNumber", "SerialNumber", "MemoryType", "Manufacturer", "Speed" };
                     // Excludes memory entries whose DeviceLocator is 'SYSTEM ROM', so they do not
                     // add to the module list.
-                    condition = String.Format("DeviceLocator != 'SYSTEM ROM'");
+                    condition = "DeviceLocator != 'SYSTEM ROM'";
                     break;
                 case WMI_QUERIES.WQL_Win32_PhysicalMemoryArray:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_PhysicalMemoryArray";
+                    className = "Win32_PhysicalMemoryArray";
                     propertyName = new String[] { "MemoryDevices" };
                     break;
                 case WMI_QUERIES.WQL_Win32_QuickFixEngineering:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_QuickFixEngineering";
+                    className = "Win32_QuickFixEngineering";
                     // The first name carries a trailing space inside the string, and it goes into
                     // the query string exactly as written.
                     propertyName = new String[] { "Description ","Hotfixid"};
                     break;
                 case WMI_QUERIES.WQL_Win32_BaseBoard:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_BaseBoard";
+                    className = "Win32_BaseBoard";
                     propertyName = new String[] { "Manufacturer", "Product", "Version", "SerialNumber" };
                     break;
                 case WMI_QUERIES.WQL_Win32_USBController:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_USBController";
+                    className = "Win32_USBController";
                     propertyName = new String[] { "Caption", "Manufacturer", "Status" };
                     break;
                 case WMI_QUERIES.WQL_Win32_Printer:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Printer";
+                    className = "Win32_Printer";
                     propertyName = new String[] { "DriverName", "PortName", "Name", "Default" };
                     break;
                 case WMI_QUERIES.WQL_SoftwareLicensingProduct:
                     nameSpace = CIMV2;
-                    querytobeExecued = "SoftwareLicensingProduct";
+                    className = "SoftwareLicensingProduct";
                     propertyName = new String[] { "Description", "PartialProductKey" };
                     // Keeps only licensing products with this ApplicationID that have a non-null
                     // PartialProductKey.
-                    condition = String.Format("ApplicationID=\"55c92734-d682-4d71-983e-d6ec3f16059f\" and PartialProductKey <> NULL");
+                    condition = "ApplicationID=\"55c92734-d682-4d71-983e-d6ec3f16059f\" and PartialProductKey <> NULL";
                     break;
                 case WMI_QUERIES.WQL_Win32_Environment:
                     nameSpace = CIMV2;
-                    querytobeExecued = "Win32_Environment";
+                    className = "Win32_Environment";
                     propertyName = new String[] { "VariableValue" };
                     // Reads PROCESSOR_ARCHITECTURE from the <SYSTEM> environment. This enum is not
                     // in the chain or in either query list.
-                    condition = String.Format("Name=\"PROCESSOR_ARCHITECTURE\" and UserName=\"<SYSTEM>\"");
+                    condition = "Name=\"PROCESSOR_ARCHITECTURE\" and UserName=\"<SYSTEM>\"";
                     break;
                 default:
                     bOk = false;
@@ -385,7 +385,7 @@ namespace dradaria.agent.framework.localAssetScanner {
             }
 
             if(bOk) {
-                query = new SelectQuery(querytobeExecued, condition, propertyName);
+                query = new SelectQuery(className, condition, propertyName);
                 if(Logger.IsDebugEnabled) {
                     Logger.DebugFormat("GetQuery: query is ({0})", query.QueryString);
                 }
@@ -771,8 +771,7 @@ namespace dradaria.agent.framework.localAssetScanner {
                 }
                 foreach(string leafKey in subKeys) {
                     // A failure on one key drops only that key's dictionary and continues with the
-                    // next key. Once the loop ends, line 724 sets the overall result to true
-                    // anyway.
+                    // next key. Once the loop ends, the overall result is set to true anyway.
                     try {
                         Dictionary<string, string> regAttributeValueMap = new Dictionary<string, string>();
                         if(Logger.IsDebugEnabled) {

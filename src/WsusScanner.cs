@@ -36,9 +36,9 @@ namespace dradaria.agent.framework.localAssetScanner
         /// </summary>
         private Dictionary<string, string> WsusServerConfig;
 
-        private static string SUS_CLINET_ID_HIVE = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate";
-        private static string SUS_CLINET_ID_KEY = "SusClientId";
-        private static string SUS_CLINET_SIG_HIVE = "SOFTWARE\\Policies\\Microsoft\\windows\\WindowsUpdate\\SusClientIdValidation";
+        private static string SUS_CLIENT_ID_HIVE = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate";
+        private static string SUS_CLIENT_ID_KEY = "SusClientId";
+        private static string SUS_CLIENT_SIG_HIVE = "SOFTWARE\\Policies\\Microsoft\\windows\\WindowsUpdate\\SusClientIdValidation";
         private Dictionary<string, string> WUAConfig;
 
         private List<WsusProduct> productList = new List<WsusProduct>();
@@ -195,7 +195,6 @@ namespace dradaria.agent.framework.localAssetScanner
                 // is trimmed, then compared with the server version without regard to case. For
                 // example "3.2.7600.226, 3.2.7600.251" matches "3.2.7600.251".
                 string[] VersionsSupported = DiscoveryConfig.Instance.WSUSVersionsSupported.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                VersionsSupported = DiscoveryConfig.Instance.WSUSVersionsSupported.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (String supportedVersion in VersionsSupported)
                 {
                     if (supportedVersion.Trim().Equals(WSUSServerVersion, StringComparison.CurrentCultureIgnoreCase))
@@ -429,20 +428,19 @@ namespace dradaria.agent.framework.localAssetScanner
                 }
             }
         }
-        private void AddToProductList(IUpdateCategory ProdCatog, Boolean company)
+        private void AddToProductList(IUpdateCategory ProdCategory, Boolean company)
         {
             //we need to address the specific product family as standalone product.
-            String ParentGUID = null;
             // Company categories are taken as top-level entries and get a null parent. Product
             // families and products take the Id of their parent category, so the inventory can
             // rebuild the tree.
-            ParentGUID = !company ? ProdCatog.GetParentUpdateCategory().Id.ToString() : null;
-            WsusProduct thisProd = new WsusProduct(ParentGUID, ProdCatog.Id.ToString(), ProdCatog.Title);
+            String ParentGUID = !company ? ProdCategory.GetParentUpdateCategory().Id.ToString() : null;
+            WsusProduct thisProd = new WsusProduct(ParentGUID, ProdCategory.Id.ToString(), ProdCategory.Title);
             productList.Add(thisProd);
         }
-        private void AddToProductList(IUpdateCategory catog)
+        private void AddToProductList(IUpdateCategory category)
         {
-            AddToProductList(catog, false);
+            AddToProductList(category, false);
         }
         #endregion
 
@@ -450,8 +448,7 @@ namespace dradaria.agent.framework.localAssetScanner
 
         private void GetAvailableProductClassifications(IUpdateServer server)
         {
-            UpdateClassificationCollection ClassCollection = new UpdateClassificationCollection();
-            ClassCollection = server.GetUpdateClassifications();
+            UpdateClassificationCollection ClassCollection = server.GetUpdateClassifications();
 
             foreach (IUpdateClassification classification in ClassCollection)
             {
@@ -683,18 +680,18 @@ namespace dradaria.agent.framework.localAssetScanner
             // Client settings are read only when an update server is configured for this machine.
             if (!String.IsNullOrEmpty(WUAConfigData.Instance.WUServer))
             {
-                String susClietnId = RegistryUtil.ReadRegKey64(RegistryUtil.Hive.HKLM, SUS_CLINET_ID_HIVE, SUS_CLINET_ID_KEY);
+                String susClientId = RegistryUtil.ReadRegKey64(RegistryUtil.Hive.HKLM, SUS_CLIENT_ID_HIVE, SUS_CLIENT_ID_KEY);
 
                 if (logger.IsDebugEnabled)
                 {
-                    logger.DebugFormat("{0}\\susClientId = {1} ApplianceID = {2}", SUS_CLINET_ID_HIVE, susClietnId, ApplianceConfig.Instance.ApplianceID.ToString("g"));
+                    logger.DebugFormat("{0}\\susClientId = {1} ApplianceID = {2}", SUS_CLIENT_ID_HIVE, susClientId, ApplianceConfig.Instance.ApplianceID.ToString("g"));
                 }
 
                 // The guid is recorded only when the machine's update client id equals the
                 // appliance ID in "g" format. Any other client id leaves WUAConfig empty.
-                if (!String.IsNullOrEmpty(susClietnId) && susClietnId.Equals(ApplianceConfig.Instance.ApplianceID.ToString("g")))
+                if (!String.IsNullOrEmpty(susClientId) && susClientId.Equals(ApplianceConfig.Instance.ApplianceID.ToString("g")))
                 {
-                    this.WUAConfig.Add("guid", susClietnId);
+                    this.WUAConfig.Add("guid", susClientId);
                 }
             }
         }

@@ -147,8 +147,7 @@ namespace dradaria.agent.framework.localAssetScanner
         ///<returns>Returns a handle to the specified terminal server </returns>
         private IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
         private void CloseServer(IntPtr ServerHandle)
@@ -269,10 +268,10 @@ namespace dradaria.agent.framework.localAssetScanner
 
             try
             {
-                List<String> lProcesses = null;
-                if ((lProcesses = ListUsers(hostname)).Count > 0)
+                List<String> users = null;
+                if ((users = ListUsers(hostname)).Count > 0)
                 {
-                    username = lProcesses[0];
+                    username = users[0];
                 }
             }
             catch

@@ -504,14 +504,14 @@ namespace dradaria.agent.framework.localAssetScanner {
                 #endregion
                 #region "****  WQL_Win32_PerfRawData_PerfOS_System  *****"
           if (wmiResults.ContainsKey(NALADWmiProbe.WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System)) {
-              ArrayList memList = wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System];
-              if (memList != null) {
+              ArrayList perfOSSystemList = wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System];
+              if (perfOSSystemList != null) {
                   index = 0;
 
                   if (logger.IsDebugEnabled) {
-                      logger.DebugFormat("PrepareData: WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System({0})", memList.Count);
+                      logger.DebugFormat("PrepareData: WMI_QUERIES.WQL_Win32_PerfRawData_PerfOS_System({0})", perfOSSystemList.Count);
                   }
-                  foreach (Dictionary<string, string> o in memList) {
+                  foreach (Dictionary<string, string> o in perfOSSystemList) {
                       index++;
                       try {
                           String TimestampStr = o["Timestamp_Object"];
@@ -532,11 +532,11 @@ namespace dradaria.agent.framework.localAssetScanner {
                               timeSpan = new TimeSpan(0, 0, (int)tsTimesystemup);
 
                               DateTime currentTime = ConvertTime(UTCTimeStr);
-                              DateTime LastBootTimeStr = currentTime.Subtract(timeSpan);
+                              DateTime LastBootTime = currentTime.Subtract(timeSpan);
 
                               // Formatted as "yyyy-MM-dd HH:mm:ss.000". The milliseconds are
                               // always zero.
-                              lastBootUpTimeStr = String.Format("{0:d4}-{1:d2}-{2:d2} {3:d2}:{4:d2}:{5:d2}.000", LastBootTimeStr.Year, LastBootTimeStr.Month, LastBootTimeStr.Day, LastBootTimeStr.Hour, LastBootTimeStr.Minute, LastBootTimeStr.Second);
+                              lastBootUpTimeStr = String.Format("{0:d4}-{1:d2}-{2:d2} {3:d2}:{4:d2}:{5:d2}.000", LastBootTime.Year, LastBootTime.Month, LastBootTime.Day, LastBootTime.Hour, LastBootTime.Minute, LastBootTime.Second);
                               string TimeSystemUpSeconds = String.Format("{0:f0}", tsTimesystemup);
                               CimHelper.AddDataValue(operatingSystem, "LastBootUpTime", lastBootUpTimeStr);
                               CimHelper.AddDataValue(operatingSystem, "TimeSystemUp", TimeSystemUpSeconds);
@@ -1205,7 +1205,7 @@ namespace dradaria.agent.framework.localAssetScanner {
                 #endregion
                 // Current Logged In User
 
-                #region "****  Update: GetLastLoggedInUser, set lastloggedinuser and save last logged in user to file.  *****"
+                #region "****  GetLastLoggedInUser: set lastloggedinuser and save last logged in user to file.  *****"
 
                 //Initialize the username, domain, and logged in to empty values.
                 string UName = "";
@@ -1389,8 +1389,7 @@ namespace dradaria.agent.framework.localAssetScanner {
         }
 
 		private string FormateOSName(string caption) {
-			string normalName = RemoveRegisteredAndTMSymbols(caption);
-			return normalName;
+			return RemoveRegisteredAndTMSymbols(caption);
 		}
 
         /// <summary>
